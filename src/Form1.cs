@@ -31,6 +31,7 @@ namespace BlueAmp
         private string _deviceAdress;
         private string _strReceived;
         private Winamp _wa;
+        private SynchronizationContext _ui;
         private TextBox textBox1;
         private ComboBox comboBox1;
         private Button button2_search;
@@ -77,7 +78,7 @@ namespace BlueAmp
             (string className, string windowName);
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        public static extern int GetWindowText(IntPtr hwnd, string @string, int cch);
+        public static extern int GetWindowText(IntPtr hwnd, StringBuilder @string, int cch);
 
 
         [DllImport("user32")]
@@ -256,15 +257,15 @@ namespace BlueAmp
             }
 
             // Get song title from WinAmp Window Title
-            var sb = new string('\0', 100);
-            int iLength = GetWindowText(hWinAmp, sb, sb.Length);
+            var sb = new StringBuilder(100);
+            int iLength = GetWindowText(hWinAmp, sb, sb.Capacity);
 
             if (iLength <= 0 || iLength > sb.Length)
             // Title cannot be retrieved from WinAmp.
             {
                 return "unknown";
             }
-            var strTitle = sb.Substring(0, iLength);
+            var strTitle = sb.ToString(0, iLength);
 
             //Find Set in WinAmp Title where the format of set string is "[FormattedSongSpecifier]".
             int iTtlFmtStart = strTitle.IndexOf(StrTtlEnd);
@@ -343,7 +344,7 @@ namespace BlueAmp
 
         private void Updatetext()
         {
-            textBox1.Text += _strReceived + Environment.NewLine;
+            _ui.Send(delegate { textBox1.Text += _strReceived + Environment.NewLine; }, null);
         }
 
         private string ReceiveMessage(int bufferLen)
@@ -359,7 +360,7 @@ namespace BlueAmp
                 acceptedConn = _listener.AcceptBluetoothClient();
                 strm = acceptedConn.GetStream();
                 _bytesRead = strm.Read(arrBytesReceived, 0, bufferLen);
-                textBox1.Text = textBox1.Text + _str + Environment.NewLine;
+                _ui.Send(delegate { textBox1.Text = textBox1.Text + _str + Environment.NewLine; }, null);
                 _str = acceptedConn.RemoteMachineName + "->" + Encoding.Unicode.GetString(arrBytesReceived, 0, _bytesRead);
                 if (_str == acceptedConn.RemoteMachineName + "->prev")
                 {
@@ -425,7 +426,7 @@ namespace BlueAmp
                 }
                 if (_str.Contains("vol:"))
                 {
-                    int length = acceptedConn.RemoteMachineName.Length + 3;
+                    int length = acceptedConn.RemoteMachineName.Length + 2;
                     string number = _str.Remove(0, length + 4);
                     Convert.ToInt32(number);
                     _wa.Volume = Convert.ToInt32(number);
@@ -464,7 +465,7 @@ namespace BlueAmp
 
                     // Remove the null characters and the line break from the string.
                     var sb2 = _thissongspath.Replace("\0", null);
-                    var sb3 = sb2.Replace("\r\n", null);
+                    var sb3 = sb2.Replace(Environment.NewLine, null);
                     var selectedFilePath = sb3;
                     string GetFileNameFromPath = Path.GetFileName(selectedFilePath);
                     var find = ":";
@@ -593,6 +594,7 @@ namespace BlueAmp
         private void Form1_Load(object sender, EventArgs e)
         {
             _wa = new Winamp(true);
+            _ui = SynchronizationContext.Current;
             var receiveThread = new Thread(Recieveloop);
             receiveThread.Start();
         }
