@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -55,11 +56,12 @@ namespace BlueAmp.Tests
 
             f.Do(() => ((ComboBox)f.Control("comboBox1")).SelectedIndex = -1);
             f.Do(() => f.Control("textBox2").Text = "unsent");
-            new System.Threading.Thread(() => f.Do(() => f.Click("button3"))).Start();
+            new Thread(() => f.Do(() => f.Click("button3"))).Start();
             Form box = null;
-            for (var i = 0; i < 100 && box == null; i++, System.Threading.Thread.Sleep(100))
+            for (var i = 0; i < 100 && box == null; i++, Thread.Sleep(100))
                 box = f.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != f.Form));
             Assert.NotNull(box);
+            // Mono's message box keeps its text in this field
             var text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             Assert.Equal("Please add a device with the search function and pair it first.", text.GetValue(box));
             f.Do(() => box.Close());
