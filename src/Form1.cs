@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -69,7 +70,7 @@ namespace BlueAmp
             IpcGetplaylisttitle = 212
         }
 
-        public static Process WinAmpProcess = Process.GetProcessesByName("Winamp")[0];
+        public static Process WinAmpProcess = Process.GetProcessesByName("Winamp").FirstOrDefault();
 
 
 
@@ -332,9 +333,9 @@ namespace BlueAmp
 
             while (_listening)
             {
+                _strReceived = ReceiveMessage(MaxMessageSize);
                 if (!string.IsNullOrEmpty(_strReceived))
                 {
-                    _strReceived = ReceiveMessage(MaxMessageSize);
 
                     Console.WriteLine(_strReceived);
                     Updatetext();
@@ -525,6 +526,7 @@ namespace BlueAmp
                 }
                 catch (SocketException)
                 {
+                    cli = null;
                     if (trys >= numRetries)
                     {
                         // Out of retries, the error is real.
@@ -568,7 +570,7 @@ namespace BlueAmp
             if (ReadProcessMemory(processHandle, readAddress, buffer, 500, ref bytesRead))
             {
                 System.Text.Encoding encType = System.Text.Encoding.Default;
-                test = encType.GetString(buffer);
+                test = encType.GetString(buffer).Split('\0')[0];
             }
 
             return test;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using InTheHand.Net.Sockets;
@@ -21,17 +22,17 @@ namespace BlueAmp.Tests
         public readonly string PhoneFolder;
         public readonly string Songs = Path.Combine(Path.GetTempPath(), "blueamp-tests-" + Process.GetCurrentProcess().Id);
         public Form1 Form;
+        public static readonly string Here = Path.GetDirectoryName(new Uri(typeof(Form1).Assembly.CodeBase).LocalPath);
         private readonly Process _winamp;
         private readonly Process _phone;
         private SynchronizationContext _ui;
 
         public BlueAmpFixture()
         {
-            var here = Path.GetDirectoryName(new Uri(typeof(Form1).Assembly.CodeBase).LocalPath);
             PhoneFolder = Directory.CreateDirectory(Path.Combine(Songs, "phone")).FullName;
             foreach (var song in new[] { "alpha.mp3", "beta.mp3", "gamma.ogg" })
                 File.WriteAllText(Path.Combine(Songs, song), "the bytes of " + song);
-            _winamp = Start(Path.Combine(here, "winamp"), "alpha.mp3 beta.mp3 gamma.ogg", Songs, Winamp);
+            _winamp = Start(Path.Combine(Here, "winamp"), "alpha.mp3 beta.mp3 gamma.ogg", Songs, Winamp);
             Next(Winamp);
             Environment.SetEnvironmentVariable("BLUETOOTH_NAME", "BlueAmp");
             var shown = new ManualResetEventSlim();
@@ -50,9 +51,22 @@ namespace BlueAmp.Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             shown.Wait();
-            _phone = Start("mono", '"' + Path.Combine(here, "Phone.exe") + "\" Phone", PhoneFolder, Phone);
-            Next(Phone);
+            _phone = StartPhone("Phone", Phone);
             Do(() => Click("button2_search"));
+        }
+
+        /// <summary>Where the process announces BlueAmp's Bluetooth service while it listens.</summary>
+        public static string ServiceFile(Process process)
+        {
+            return Path.Combine(Path.GetTempPath(), "bluetooth", process.Id.ToString("X12") + ".e075d486-e23d-4887-8af5-daa1f6a5b172");
+        }
+
+        /// <summary>Starts a stand-in phone of that name and waits till it listens.</summary>
+        public Process StartPhone(string name, BlockingCollection<string> lines)
+        {
+            var phone = Start("mono", '"' + Path.Combine(Here, "Phone.exe") + "\" " + name, PhoneFolder, lines);
+            Next(lines);
+            return phone;
         }
 
         private static Process Start(string program, string arguments, string folder, BlockingCollection<string> lines)
@@ -88,11 +102,30 @@ namespace BlueAmp.Tests
             while (Winamp.TryTake(out line) || Phone.TryTake(out line))
             {
             }
+            Choose("Phone");
+        }
+
+        /// <summary>Chooses the device of that name in the Device box.</summary>
+        public void Choose(string name)
+        {
             Do(() =>
             {
                 var box = (ComboBox)Control("comboBox1");
-                box.SelectedItem = box.Items.Cast<BluetoothDeviceInfo>().First(device => device.DeviceName == "Phone");
+                box.SelectedItem = box.Items.Cast<BluetoothDeviceInfo>().First(device => device.DeviceName == name);
             });
+        }
+
+        /// <summary>Waits for a message box, closes it on its own thread and gives its text.</summary>
+        public string CloseMessageBox()
+        {
+            Form box = null;
+            for (var i = 0; i < 100 && box == null; i++, Thread.Sleep(100))
+                box = Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.IsHandleCreated));
+            Assert.NotNull(box);
+            // Mono's message box keeps its text in this field
+            var text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            box.Invoke(new Action(box.Close));
+            return (string)text.GetValue(box);
         }
 
         /// <summary>Types a line on the phone.</summary>

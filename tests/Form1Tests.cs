@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -57,16 +60,18 @@ namespace BlueAmp.Tests
             f.Do(() => ((ComboBox)f.Control("comboBox1")).SelectedIndex = -1);
             f.Do(() => f.Control("textBox2").Text = "unsent");
             new Thread(() => f.Do(() => f.Click("button3"))).Start();
-            Form box = null;
-            for (var i = 0; i < 100 && box == null; i++, Thread.Sleep(100))
-                box = f.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != f.Form));
-            Assert.NotNull(box);
-            // Mono's message box keeps its text in this field
-            var text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            Assert.Equal("Please add a device with the search function and pair it first.", text.GetValue(box));
-            f.Do(() => box.Close());
+            Assert.Equal("Please add a device with the search function and pair it first.", f.CloseMessageBox());
             string line;
             Assert.False(f.Phone.TryTake(out line, 1000), line);
+
+            // a device that was found and has gone since: each try fails
+            var gone = f.StartPhone("Gone", new BlockingCollection<string>());
+            f.Do(() => f.Click("button2_search"));
+            f.Choose("Gone");
+            gone.Kill();
+            gone.WaitForExit();
+            new Thread(() => f.Do(() => f.Click("button3"))).Start();
+            Assert.Equal("Error establishing contact", f.CloseMessageBox());
         }
 
         [Fact]
@@ -93,6 +98,9 @@ namespace BlueAmp.Tests
         [Fact]
         public void PlaylistRefreshListsTheTitlesAndSkipToPlaysOne()
         {
+            // after a longer string, a song's path, was read from winamp
+            f.Send("Get_Song");
+            f.Next(f.Phone);
             f.Send("playlist_refresh");
             Assert.Equal("BlueAmp: playlistitem:alpha", f.Next(f.Phone));
             Assert.Equal("BlueAmp: playlistitem:beta", f.Next(f.Phone));
@@ -133,14 +141,28 @@ namespace BlueAmp.Tests
         }
 
         [Fact]
-        public void TheLogShowsAReceivedCommand()
+        public void TheListenerLogsCommandsAndOutlivesADroppedFirstConnection()
         {
             f.Do(() => f.Control("textBox1").Text = "");
+            f.Send("hello");
+            f.Send("hello again");
+            // logged when the listener is done with it
+            for (var i = 0; i < 100 && !f.Do(() => f.Control("textBox1").Text).Contains("Phone->hello again"); i++)
+                Thread.Sleep(100);
+            Assert.Contains("Phone->hello again", f.Do(() => f.Control("textBox1").Text));
+
+            // no caret in the window: under Mono, a message box opening on another thread races with the caret's owner
+            f.Do(() => f.Control("button2").Focus());
+            // as at start, nothing received yet, when the first connection drops
+            typeof(Form1).GetField("_str", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            var port = int.Parse(File.ReadAllLines(BlueAmpFixture.ServiceFile(Process.GetCurrentProcess()))[0]);
+            var drop = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            drop.Connect("127.0.0.1", port);
+            drop.LingerState = new LingerOption(true, 0);
+            drop.Close();
+            Assert.Equal("Error listening to incoming message", f.CloseMessageBox());
             f.Send("current_song");
             f.Next(f.Phone);
-            f.Send("current_song");
-            f.Next(f.Phone);
-            Assert.Contains("Phone->current_song", f.Do(() => f.Control("textBox1").Text));
         }
     }
 }

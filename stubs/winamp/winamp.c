@@ -12,7 +12,8 @@
 enum { STOPPED, PLAYING, PAUSED };
 static int count, pos, state = STOPPED, volume = 255, shuffle, repeat;
 static char **paths;
-static char memory[512]; /* where the strings asked for by IPC 211 and 212 are handed out */
+static char memory[512]; /* where the strings asked for by IPC 211 and 212 are handed out, one after another:
+                            as in Winamp, the bytes after a string's 0 are what was there before */
 
 /* The entry's file name without folder and extension. */
 static const char *title(int i)
@@ -42,7 +43,7 @@ static void report(void)
 
 static int hand_out(const char *text)
 {
-    strncpy(memory, text, sizeof memory - 1);
+    snprintf(memory, sizeof memory, "%s", text);
     return (int)(intptr_t)memory;
 }
 
