@@ -368,14 +368,14 @@ namespace BlueAmp
                     _wa.SendToWinamp(WaMsgTypes.WM_COMMAND, 40044, 0);
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
-                        sendMessage(3, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
                 }
                 if (_str == acceptedConn.RemoteMachineName + "->play")
                 {
                     _wa.SendToWinamp(WaMsgTypes.WM_COMMAND, 40045, 0);
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
-                        sendMessage(3, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
                 }
                 if (_str == acceptedConn.RemoteMachineName + "->pause")
                 {
@@ -390,7 +390,7 @@ namespace BlueAmp
                     _wa.SendToWinamp(WaMsgTypes.WM_COMMAND, 40048, 0);
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
-                        sendMessage(3, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
                 }
 
                 if (_str == acceptedConn.RemoteMachineName + "->playlist_refresh")
@@ -404,7 +404,7 @@ namespace BlueAmp
                         string test = songs[i];
                         string message2 = test.Replace("\0", null);
                         string concat = "playlistitem:" + message2;
-                        sendMessage(3, Encoding.Unicode.GetBytes(concat), concat.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(concat), concat.Length * 2);
                     }
                 }
 
@@ -417,13 +417,13 @@ namespace BlueAmp
                     _wa.SendToWinamp(WaMsgTypes.WM_COMMAND, 40045, 0);
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
-                        sendMessage(3, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
                 }
                 if (_str == acceptedConn.RemoteMachineName + "->current_song")
                 {
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
-                        sendMessage(3, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
+                        sendMessage(MaxTries, Encoding.Unicode.GetBytes(strTitle), strTitle.Length * 2);
                 }
                 if (_str.Contains("vol:"))
                 {
@@ -436,12 +436,12 @@ namespace BlueAmp
                 if (_str == acceptedConn.RemoteMachineName + "->Shuffle_on" && !_wa.ShuffleStatus)
                 {
                     _wa.ToggleShuffle();
-                    sendMessage(3, Encoding.Unicode.GetBytes("Shuffle on"), 20);
+                    sendMessage(MaxTries, Encoding.Unicode.GetBytes("Shuffle on"), 20);
                 }
                 if (_str == acceptedConn.RemoteMachineName + "->Shuffle_of" && _wa.ShuffleStatus)
                 {
                     _wa.ToggleShuffle();
-                    sendMessage(3, Encoding.Unicode.GetBytes("Shuffle_off"), 22);
+                    sendMessage(MaxTries, Encoding.Unicode.GetBytes("Shuffle_off"), 22);
                 }
 
                 if (_str == acceptedConn.RemoteMachineName + "->Repeat_on" && !_wa.RepeatStatus)
@@ -588,7 +588,7 @@ namespace BlueAmp
 
         private void button3_Click(object sender, EventArgs e)
         {
-            sendMessage(3, Encoding.Unicode.GetBytes(textBox2.Text), textBox2.Text.Length * 2);
+            sendMessage(MaxTries, Encoding.Unicode.GetBytes(textBox2.Text), textBox2.Text.Length * 2);
             textBox2.Text = string.Empty;
             textBox2.Focus();
         }
