@@ -401,9 +401,7 @@ namespace BlueAmp
                     for (int i = 0; i < numSongs; i++)
                     {
                         songs[i] = ReadStringFromWinampMemory(SendMessage(HWnd, (int)WaIpc.WmWaIpc, i, (uint)WaIpc.IpcGetplaylisttitle));
-                        string test = songs[i];
-                        string message2 = test.Replace("\0", null);
-                        string concat = "playlistitem:" + message2;
+                        string concat = "playlistitem:" + songs[i].Replace("\0", null);
                         sendMessage(MaxTries, Encoding.Unicode.GetBytes(concat), concat.Length * 2);
                     }
                 }
@@ -412,8 +410,8 @@ namespace BlueAmp
                 {
                     SendMessage(HWnd, (int)WaIpc.WmWaIpc, 0, (uint)WaIpc.IpcGetlistpos);
                     string message = _str.Substring(_str.IndexOf(':') + 1);
-                    int inte = Convert.ToInt32(message);
-                    SendMessage(HWnd, (int)WaIpc.WmWaIpc, inte, (uint)WaIpc.IpcSetplaylistpos);
+                    int position = Convert.ToInt32(message);
+                    SendMessage(HWnd, (int)WaIpc.WmWaIpc, position, (uint)WaIpc.IpcSetplaylistpos);
                     _wa.SendToWinamp(WaMsgTypes.WM_COMMAND, 40045, 0);
                     string strTitle = GetSongTitle();
                     if (strTitle != null)
@@ -465,14 +463,11 @@ namespace BlueAmp
                     }
 
                     // Remove the null characters and the line break from the string.
-                    var sb2 = _thissongspath.Replace("\0", null);
-                    var sb3 = sb2.Replace(Environment.NewLine, null);
-                    var selectedFilePath = sb3;
-                    string GetFileNameFromPath = Path.GetFileName(selectedFilePath);
-                    var find = ":";
-                    int hopPosition = _str.IndexOf(find);
-                    string copyFromAfterColon = _str.Substring(hopPosition + 1);
-                    var uri = new Uri("obex://" + copyFromAfterColon + "//" + GetFileNameFromPath);
+                    var selectedFilePath = _thissongspath.Replace("\0", null).Replace(Environment.NewLine, null);
+                    string fileName = Path.GetFileName(selectedFilePath);
+                    int colonPosition = _str.IndexOf(":");
+                    string copyFromAfterColon = _str.Substring(colonPosition + 1);
+                    var uri = new Uri("obex://" + copyFromAfterColon + "//" + fileName);
                     var request = new ObexWebRequest(uri);
                     request.ReadFile(selectedFilePath);
                     var response = (ObexWebResponse)request.GetResponse();
@@ -560,7 +555,7 @@ namespace BlueAmp
 
         private static String ReadStringFromWinampMemory(int winampMemoryAddress)
         {
-            String test = "";
+            String text = "";
             // PROCESS_VM_READ
             IntPtr processHandle = OpenProcess(0x0010, false, (uint)WinAmpProcess.Id);
             var buffer = new byte[500]; // will read up to 500 bytes. may be more or less
@@ -569,11 +564,10 @@ namespace BlueAmp
             var readAddress = new IntPtr(winampMemoryAddress);
             if (ReadProcessMemory(processHandle, readAddress, buffer, 500, ref bytesRead))
             {
-                System.Text.Encoding encType = System.Text.Encoding.Default;
-                test = encType.GetString(buffer).Split('\0')[0];
+                text = Encoding.Default.GetString(buffer).Split('\0')[0];
             }
 
-            return test;
+            return text;
         }
 
         private void button2_Click(object sender, EventArgs e)
